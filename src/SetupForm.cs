@@ -167,6 +167,7 @@ namespace DeskHubSetup
             var footerPanel = new Panel { Dock = DockStyle.Bottom, Height = 58, BackColor = Color.White, Padding = new Padding(16, 10, 16, 10) };
             var footerLine = new Panel { Dock = DockStyle.Top, Height = 1, BackColor = Color.FromArgb(226, 232, 240) };
             footerPanel.Controls.Add(footerLine);
+            Controls.Add(footerPanel);
 
             btnGuide = new Button { Text = "Hướng dẫn", Location = new Point(16, 12), Size = new Size(102, 36), BackColor = Color.FromArgb(241, 245, 249), ForeColor = Color.FromArgb(30, 41, 59), FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI", 9.2f, FontStyle.Bold), Cursor = Cursors.Hand };
             btnGuide.FlatAppearance.BorderColor = Color.FromArgb(203, 213, 225);
@@ -183,7 +184,6 @@ namespace DeskHubSetup
             footerPanel.Controls.Add(btnGuide);
             footerPanel.Controls.Add(btnCopyInfo);
             footerPanel.Controls.Add(btnApply);
-            Controls.Add(footerPanel);
         }
 
         private void AddStatusRow(GroupBox grp, string label, int top, out Label valLabel, Font normalFont, Font boldFont)
