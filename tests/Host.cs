@@ -65,7 +65,7 @@ namespace DeskHubSetup.Tests
                 });
                 server.OutputDataReceived += (s, e) => { lock (lines) { if (e.Data != null) lines.Add(e.Data); } };
                 server.BeginOutputReadLine();
-                while (lines.Count == 0)
+                for (int i = 0; i < 100 && lines.Count == 0; i++)
                 {
                     Thread.Sleep(50);
                 }
