@@ -3,7 +3,7 @@
 # Arguments pass on to the program, e.g. `bash start.sh --silent-report --force`.
 set -eu
 here=$(cd "$(dirname "$0")" && pwd)
-port=${DESKHUB_SERVER_PORT:-8765}
+port=8765
 state="$HOME/.stand-ins"
 mkdir -p "$state"
 [ -s "$state/enroll-code" ] || shuf -i 100000-999999 -n 1 > "$state/enroll-code"

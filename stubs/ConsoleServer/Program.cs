@@ -16,7 +16,7 @@ namespace ConsoleServer
         {
             int port = int.Parse(args[0]);
             string enrollCode = args[1];
-            Dictionary<string, string> devices = new Dictionary<string, string>();
+            HashSet<string> devices = new HashSet<string>();
             JavaScriptSerializer serializer = new JavaScriptSerializer();
 
             HttpListener listener = new HttpListener();
@@ -44,20 +44,10 @@ namespace ConsoleServer
                 else
                 {
                     string body = new StreamReader(request.InputStream, Encoding.UTF8).ReadToEnd();
-                    Dictionary<string, object> report = serializer.Deserialize<Dictionary<string, object>>(body);
-                    object name;
-                    if (report == null || !report.TryGetValue("name", out name) || string.IsNullOrWhiteSpace(name as string))
-                    {
-                        status = 400;
-                        answer = new { error = "Thiếu tên máy." };
-                    }
-                    else
-                    {
-                        string action = devices.ContainsKey((string)name) ? "updated" : "created";
-                        devices[(string)name] = body;
-                        Console.WriteLine("report {0}: {1}", action, body);
-                        answer = new { action = action, public_ip = request.RemoteEndPoint.Address.ToString() };
-                    }
+                    string name = (string)serializer.Deserialize<Dictionary<string, object>>(body)["name"];
+                    string action = devices.Add(name) ? "created" : "updated";
+                    Console.WriteLine("report {0}: {1}", action, body);
+                    answer = new { action = action, public_ip = request.RemoteEndPoint.Address.ToString() };
                 }
 
                 byte[] data = Encoding.UTF8.GetBytes(serializer.Serialize(answer));
