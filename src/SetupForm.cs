@@ -422,7 +422,7 @@ namespace DeskHubSetup
                     string rdId = SystemHelper.GetRustDeskId();
                     
                     bool registered = false;
-                    string regCode, regName, regError;
+                    string regAction, regPublicIp, regError;
                     string resultSummary = "";
                     
                     if (!string.IsNullOrEmpty(serverUrl) && !string.IsNullOrEmpty(enrollCode))
@@ -433,12 +433,12 @@ namespace DeskHubSetup
                             lanIp, 21118, rdId, tsIp, 
                             doSyncPass ? pass : "", 
                             notes,
-                            out regCode, out regName, out regError
+                            out regAction, out regPublicIp, out regError
                         );
 
                         if (registered)
                         {
-                            resultSummary = string.Format("Đã đăng ký thành công ({0}) lên {1}!", regCode, serverUrl);
+                            resultSummary = string.Format("Đã đăng ký thành công ({0}) lên {1}!", regAction, serverUrl);
                             Log("  -> " + resultSummary);
 
                             // Save config file
