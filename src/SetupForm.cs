@@ -244,7 +244,7 @@ namespace DeskHubSetup
             detectedRustDeskId = SystemHelper.GetRustDeskId();
             detectedLanIp = SystemHelper.GetLanIp();
             detectedTailscaleIp = SystemHelper.GetTailscaleIp();
-            bool fwOpen = SystemHelper.IsFirewallPortOpen(21118);
+            bool fwOpen = SystemHelper.IsFirewallPortOpen(Program.DefaultLanPort);
 
             if (!string.IsNullOrEmpty(exePath))
             {
@@ -393,12 +393,12 @@ namespace DeskHubSetup
                     if (doDirectIp)
                     {
                         Log("[1/4] Mở Windows Firewall TCP/21118 (LAN Private)...");
-                        SystemHelper.OpenFirewallPort(21118, out msg);
+                        SystemHelper.OpenFirewallPort(Program.DefaultLanPort, out msg);
                         Log("  -> " + msg);
                         SetBusy(true, 30);
 
                         Log("[2/4] Bật Direct IP Access trong RustDesk...");
-                        SystemHelper.EnableRustDeskDirectIp(21118, out msg);
+                        SystemHelper.EnableRustDeskDirectIp(Program.DefaultLanPort, out msg);
                         Log("  -> " + msg);
                         SetBusy(true, 50);
                     }
@@ -430,7 +430,7 @@ namespace DeskHubSetup
                         Log(string.Format("[4/4] Đang đăng ký máy lên {0}...", serverUrl));
                         registered = ApiClient.ReportDevice(
                             serverUrl, enrollCode, devName, grpName,
-                            lanIp, 21118, rdId, tsIp, 
+                            lanIp, Program.DefaultLanPort, rdId, tsIp, 
                             doSyncPass ? pass : "", 
                             notes,
                             out regAction, out regPublicIp, out regError
@@ -447,12 +447,12 @@ namespace DeskHubSetup
                                 enroll_code = enrollCode,
                                 device_name = devName,
                                 group_name = grpName,
-                                lan_port = 21118
+                                lan_port = Program.DefaultLanPort
                             };
                             Program.SaveAgentConfig(saveCfg);
 
                             // Cache fingerprint for bootstrap
-                            string fp = string.Format("{0}|{1}|{2}|{3}|{4}|{5}", devName, grpName, lanIp, 21118, rdId, tsIp);
+                            string fp = string.Format("{0}|{1}|{2}|{3}|{4}|{5}", devName, grpName, lanIp, Program.DefaultLanPort, rdId, tsIp);
                             File.WriteAllText(Program.FingerprintPath, fp, Encoding.UTF8);
 
                             // Register Boot Task
